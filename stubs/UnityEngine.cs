@@ -114,9 +114,10 @@ public static class Engine
         Time.deltaTime = deltaTime;
         foreach (var go in scene.ToArray())
         {
+            if (go.destroyed || !go.activeSelf) continue;
             foreach (var c in go.components.ToArray())
             {
-                if (c.destroyed || go.destroyed || !go.activeSelf) continue;
+                if (c.destroyed) continue;
                 if (!c.started) { c.started = true; Send(c, "Start"); }
                 Send(c, "Update");
                 Send(c, "FixedUpdate");

@@ -17,6 +17,7 @@ internal static class Game
 {
     internal const float Frame = 1f / 60f;
     internal static StringWriter Log;
+    private static readonly string ConfigDir = Directory.CreateTempSubdirectory().FullName;
     internal static PlayerAvatar Host, Alice, Bob;
     internal static PlayerController Controller;
 
@@ -29,7 +30,7 @@ internal static class Game
         PhotonNetwork.Disconnect();
         PhotonNetwork.SentEvents.Clear();
         SemiFunc.textInputActive = false;
-        Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
+        Paths.ConfigPath = ConfigDir;
         File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg"), cfg);
         Console.SetOut(Log = new StringWriter());
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
