@@ -82,7 +82,7 @@ namespace SharingIsCaring
                 // Cooldown starts only after a ping actually goes out; rejected attempts stay
                 // free.
                 cooldown = 1f;
-                TeamEvents.Broadcast(3, who, target);
+                TeamEvents.Broadcast(TeamEvents.KindPing, who, target);
             }
             catch (Exception e)
             {

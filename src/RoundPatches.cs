@@ -74,7 +74,7 @@ namespace SharingIsCaring
                             // Advanced before broadcasting and healing, so an exception further on
                             // cannot repeat this milestone.
                             nextMilestone++;
-                            TeamEvents.Broadcast(1, msg, Vector3.zero);
+                            TeamEvents.Broadcast(TeamEvents.KindMilestone, msg, Vector3.zero);
                             if (TeamConfig.MilestoneHeal.Value > 0)
                                 foreach (var p in Plugin.Players())
                                     if (p != null && p.playerHealth != null && Team.IsAlive(p))
@@ -106,7 +106,7 @@ namespace SharingIsCaring
                             // A failed name lookup keeps the "Someone" fallback instead of
                             // dropping the announcement.
                             try { who = SemiFunc.PlayerGetName(alive); } catch { }
-                            TeamEvents.Broadcast(2,
+                            TeamEvents.Broadcast(TeamEvents.KindClutch,
                                 who + " is the last one standing! Everyone's counting on you!", Vector3.zero);
                             Plugin.Log.LogInfo("Clutch mode for " + who);
                         }
