@@ -25,8 +25,7 @@ namespace SharingIsCaring
                 {
                     // Mouse names are matched case-insensitively; any unmatched name falls through
                     // to the keyboard lookup.
-                    string k = name.ToLowerInvariant();
-                    switch (k)
+                    switch (name.ToLowerInvariant())
                     {
                         case "middlebutton": case "mouse2": return mouse.middleButton.wasPressedThisFrame;
                         case "leftbutton":   case "mouse0": return mouse.leftButton.wasPressedThisFrame;

@@ -243,7 +243,7 @@ internal static class LateInitPatches
     {
         try
         {
-            if (Photon.Pun.PhotonNetwork.NetworkingClient != null)
+            if (PhotonNetwork.NetworkingClient != null)
                 TeamEvents.Register();
         }
         catch (System.Exception ex)
@@ -324,8 +324,7 @@ internal static class SafetyPatches
             if (local == null || local.playerHealth != __instance) return;
             // A hit always deals at least 1. For example, 10 damage at 0.2 becomes 8, and 1 damage
             // at 0.75 rounds to 0 and is raised to 1.
-            int reduced = Mathf.Max(1, Mathf.RoundToInt(damage * (1f - TeamConfig.SafetyDamageReduction.Value)));
-            damage = reduced;
+            damage = Mathf.Max(1, Mathf.RoundToInt(damage * (1f - TeamConfig.SafetyDamageReduction.Value)));
         }
         catch { }
     }
