@@ -135,19 +135,18 @@ namespace SharingIsCaring
     internal class PingLife : MonoBehaviour
     {
         internal float life = 6f;
-        private float t;
+        private float elapsed;
         private Vector3 baseScale;
         private void Start() { baseScale = transform.localScale; }
         private void Update()
         {
-            t += Time.deltaTime;
+            elapsed += Time.deltaTime;
             // Scale swings between 0.65x and 1.35x of the starting size.
-            float p = 1f + 0.35f * Mathf.Sin(t * 6f);
-            transform.localScale = baseScale * p;
+            transform.localScale = baseScale * (1f + 0.35f * Mathf.Sin(elapsed * 6f));
             // Adds a small sine drift each frame, so the marker bobs gently around its spawn
             // height.
-            transform.position += Vector3.up * Mathf.Sin(t * 3f) * 0.002f;
-            if (t >= life) Destroy(gameObject);
+            transform.position += Vector3.up * Mathf.Sin(elapsed * 3f) * 0.002f;
+            if (elapsed >= life) Destroy(gameObject);
         }
     }
 }

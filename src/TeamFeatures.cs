@@ -76,15 +76,15 @@ internal static class TeamConfig
 /// <summary>Reads PlayerAvatar liveness through reflection on deadSet/isDisabled.</summary>
 internal static class Team
 {
-    internal static bool IsAlive(PlayerAvatar a)
+    internal static bool IsAlive(PlayerAvatar avatar)
     {
-        if (a == null) return false;
+        if (avatar == null) return false;
         try
         {
-            var t = Traverse.Create(a);
+            var traverse = Traverse.Create(avatar);
             // A player counts as alive only when both deadSet and isDisabled are false. If
             // reflection fails, the player is treated as alive.
-            return !t.Field<bool>("deadSet").Value && !t.Field<bool>("isDisabled").Value;
+            return !traverse.Field<bool>("deadSet").Value && !traverse.Field<bool>("isDisabled").Value;
         }
         catch { return true; }
     }
@@ -201,11 +201,11 @@ internal class TeamEvents : IOnEventCallback
         if (photonEvent.Code != EventCode) return;
         try
         {
-            var d = photonEvent.CustomData as object[];
-            if (d == null || d.Length < 3) return;
+            var payload = photonEvent.CustomData as object[];
+            if (payload == null || payload.Length < 3) return;
             // A malformed payload throws on the cast and is logged here instead of reaching
             // Photon.
-            Handle((byte)d[0], d[1] as string, (Vector3)d[2]);
+            Handle((byte)payload[0], payload[1] as string, (Vector3)payload[2]);
         }
         catch (System.Exception ex)
         {
@@ -265,9 +265,9 @@ internal static class ManyHandsPatch
             // Runs on the host only and needs at least two grabbers. For example, 3 grabbers at
             // 0.3 each gives 1 + 0.3 × 2 = 1.6.
             if (!Plugin.IsHost() || __instance.playerGrabbing == null) return;
-            int n = __instance.playerGrabbing.Count;
-            if (n < 2) return;
-            float strength = 1f + TeamConfig.ManyHandsStrengthPerHelper.Value * (n - 1);
+            int grabbers = __instance.playerGrabbing.Count;
+            if (grabbers < 2) return;
+            float strength = 1f + TeamConfig.ManyHandsStrengthPerHelper.Value * (grabbers - 1);
             // Re-applied every physics tick for as long as two or more players hold the object.
             __instance.OverrideGrabStrength(strength, 0.1f);
             __instance.OverrideFragility(TeamConfig.ManyHandsFragility.Value);
